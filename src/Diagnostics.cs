@@ -756,7 +756,7 @@ namespace FileAuditCmd
       try
       {
         // Use the current folder here.
-        string uiLocation = System.IO.Path.Combine(new Uri(Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase)).LocalPath, "FileAuditMetro.exe");
+        string uiLocation = System.IO.Path.Combine(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath), "FileAuditMetro.exe");
         // The fallback path is tried only when the executable is missing from the tool's own
         // folder, and the warning records whether that fallback exists.
         if (!File.Exists(uiLocation))

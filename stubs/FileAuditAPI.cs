@@ -78,7 +78,7 @@ namespace ObtaTia.FileAuditAPI
     {
       if (accessEvent.EventTime < DateTime.Today.AddDays(-FromDaysFromToday))
         return false;
-      return PathFilters == null || PathFilters.Count == 0 || PathFilters.Exists(p => p.Covers(accessEvent.Provider, accessEvent.FileName));
+      return PathFilters == null || PathFilters.Count == 0 || PathFilters.Exists(p => p.Covers(accessEvent));
     }
   }
 
