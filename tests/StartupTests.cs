@@ -13,7 +13,7 @@ namespace FileAuditCmd.Tests
     /// </summary>
     static string Run(string dataFile, string mode)
     {
-      ProcessStartInfo start = new ProcessStartInfo("mono", String.Format("\"{0}\" x {1}", typeof(Program).Assembly.Location, mode))
+      ProcessStartInfo start = new ProcessStartInfo("mono", String.Format("\"{0}\" x {1}", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FileAuditCmd.exe"), mode))
       {
         UseShellExecute = false,
         RedirectStandardInput = true,
