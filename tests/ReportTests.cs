@@ -69,9 +69,9 @@ namespace FileAuditCmd.Tests
     {
       string output = Report(Configuration);
 
-      Assert.Contains(Lines("Records: 7"), output);
-      Assert.Contains(Lines("Events since 7 days in the database: 6"), output);
-      Assert.Contains(Lines("Diferent users since 30 days in the database: 5"), output);
+      Assert.Contains("Records: 7", output);
+      Assert.Contains("Events since 7 days in the database: 6", output);
+      Assert.Contains("Diferent users since 30 days in the database: 5", output);
       Assert.Contains(Lines(@"Admin Path: \\s1\D$\A", "Audit is True", "Events count since 7 days: 2", "Retrieved events since 7 days: 2 (limit not reached)"), output);
       Assert.Contains(Lines(@"Admin Path: \\s1\D$\B", "Audit is False", "Events count since 7 days: 1"), output);
       Assert.Contains(Lines("Accesses per drive", "Drive D$ 4 accesses", "Event count since 7 days: 4", "Retrieved events since 7 days: 3 (limit reached)"), output);
