@@ -74,13 +74,14 @@ namespace FileAuditCmd.Tests
     public void ServiceEventsShowsTheHeldEventsThenTheAddedOnesUntilAKey()
     {
       string dataFile = Path.GetTempFileName();
-      File.WriteAllText(dataFile, "<FileAudit><ServiceEvents><ServiceEvent Level='Warning' Id='7' Message='held' /></ServiceEvents></FileAudit>");
+      string held = "<ServiceEvent Level='Warning' Id='7' Message='held' />";
+      File.WriteAllText(dataFile, String.Format("<FileAudit><ServiceEvents>{0}</ServiceEvents></FileAudit>", held));
       using (Process process = Start(dataFile, "/SERVICEEVENTS"))
       {
         Assert.Matches(@"\u001b\[33m[^\u001b]* Warning 7 held", WaitFor(process, "held"));
         WaitFor(process, "Service event monitor started!");
 
-        File.WriteAllText(dataFile, "<FileAudit><ServiceEvents><ServiceEvent Level='Warning' Id='7' Message='held' /><ServiceEvent Level='Error' Id='8' Message='added' /></ServiceEvents></FileAudit>");
+        File.WriteAllText(dataFile, String.Format("<FileAudit><ServiceEvents>{0}<ServiceEvent Level='Error' Id='8' Message='added' /></ServiceEvents></FileAudit>", held));
         Assert.Matches(@"\u001b\[31m[^\u001b]* Error 8 added", WaitFor(process, "added"));
 
         process.StandardInput.WriteLine("x");
