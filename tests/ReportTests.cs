@@ -22,7 +22,7 @@ namespace FileAuditCmd.Tests
   </Paths>
   <CloudProviders><CloudProvider Name='Box' /></CloudProviders>
   <AccessEvents>
-    <AccessEvent Time='-PT1H' UserAccount='u1' FileName='\\s1\D$\A\1.txt' />
+    <AccessEvent Time='-PT1H' UserAccount='u1' FileName='\\s1\D$\A\1.txt' AccessType='Write' />
     <AccessEvent Time='-P1D' UserAccount='u2' FileName='\\s1\D$\A\2.txt' />
     <AccessEvent Time='-P10D' UserAccount='u3' FileName='\\s1\D$\A\old.txt' />
     <AccessEvent Time='-P2D' UserAccount='u1' FileName='\\s1\D$\B\3.txt' />
@@ -42,6 +42,15 @@ namespace FileAuditCmd.Tests
     /// </summary>
     static string Report(string content, Func<IFileAudit, IFileAudit> wrap = null)
     {
+      return Output(content, fileAudit => new Diagnostics(wrap == null ? fileAudit : wrap(fileAudit)).Run());
+    }
+
+    /// <summary>
+    /// Runs run on Program's connection to a data file with the given content, and returns what
+    /// it wrote to the console.
+    /// </summary>
+    static string Output(string content, Action<IFileAudit> run)
+    {
       string dataFile = Path.GetTempFileName();
       File.WriteAllText(dataFile, "<FileAudit>" + content + "</FileAudit>");
       Environment.SetEnvironmentVariable("FILEAUDIT_DATAFILE", dataFile);
@@ -51,8 +60,7 @@ namespace FileAuditCmd.Tests
       Console.SetOut(output);
       try
       {
-        IFileAudit fileAudit = Program.Connect();
-        new Diagnostics(wrap == null ? fileAudit : wrap(fileAudit)).Run();
+        run(Program.Connect());
       }
       finally
       {
@@ -135,6 +143,30 @@ namespace FileAuditCmd.Tests
       Assert.Contains(Lines("Drive D$ 4 accesses", "Event count since 7 days: 4"), output);
       Assert.Contains(Lines("Provider: Box", "Subscribed = True", "Event count since 7 days: 2"), output);
       Assert.DoesNotContain("when analyzing", output);
+    }
+
+    [Fact]
+    public void TestSamplesListsTheNewestEventsAndCountsPerUserAndFolder()
+    {
+      string output = Output(Configuration, Samples.TestSamples);
+
+      Assert.Contains("Access events since 7 days: 6 (limit reached)", output);
+      Assert.Contains(@" u1 Write \\s1\D$\A\1.txt", output);
+      Assert.DoesNotContain("3.txt", output);
+      Assert.Contains("Different users since 7 days: 4", output);
+      Assert.Contains(Lines(@"Events since 7 days in \\s1\A: 2", @"Events since 7 days in \\s1\B: 1"), output);
+    }
+
+    [Fact]
+    public void TestConfigurationListsShownOptionsPathsServersAndProviders()
+    {
+      string output = Output(Configuration, Samples.TestConfiguration);
+
+      Assert.Contains(@"ActiveDirectoryUser: CORP\svc", output);
+      Assert.DoesNotContain("adsecret", output);
+      Assert.Contains(@"S1 Folder 'D:\B' UNC Path: \\s1\B Admin Path: \\s1\D$\B Audit: False", output);
+      Assert.Contains("S1 (s1) Monitored = ", output);
+      Assert.Contains(Lines("Cloud providers", "Box"), output);
     }
   }
 }
