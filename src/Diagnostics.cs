@@ -665,15 +665,16 @@ namespace FileAuditCmd
           drivesCount++;
           // DeviceId has the form "C:", and the letter is used for the partition lookup.
           char driveLetter = (drive["DeviceId"] as string)[0]; // from C:
-          // GetSSDInformation returns null when its lookups fail.
+          // GetSSDInformation returns null when its lookups fail. The drive is then listed as not
+          // SSD, with an empty model and speed.
           Tuple<string, uint> modelAndSpeed  = GetSSDInformation(driveLetter);
-          bool isSsd = IsSSD(modelAndSpeed.Item1, modelAndSpeed.Item2);
+          bool isSsd = modelAndSpeed != null && IsSSD(modelAndSpeed.Item1, modelAndSpeed.Item2);
           // Size is in bytes and is divided by 1024³ as whole numbers. A 500,107,862,016-byte
           // drive gives 465.
           int gigabytes = (int)((ulong)drive["Size"] / (ulong)Math.Pow(1024, 3));
 
           fixedDrivesInformation += String.Format("Drive {0} - Size: {1} GB - FileSystem: {2} - SSD: {3} (Model:{4} - Speed: {5}){6}",
-            drive["DeviceId"] as string, gigabytes.ToString(), drive["FileSystem"] as string, isSsd, modelAndSpeed.Item1, modelAndSpeed.Item2, Environment.NewLine);
+            drive["DeviceId"] as string, gigabytes.ToString(), drive["FileSystem"] as string, isSsd, modelAndSpeed?.Item1, modelAndSpeed?.Item2, Environment.NewLine);
         }
 
         // The count comes first, then one line per drive.
