@@ -366,15 +366,24 @@ namespace FileAuditCmd
       // Because a SortedList is used, servers are logged in name order. Paths on the same server
       // keep the order in which OnPremisePaths returned them.
       SortedList<string, List<ConfiguredPath>> configuredPaths = new SortedList<string, List<ConfiguredPath>>();
-      foreach (ConfiguredPath configuredPath in _FileAudit.OnPremisePaths)
+      try
       {
-        List<ConfiguredPath> thisSourceConfigured;
-        if (!configuredPaths.TryGetValue(configuredPath.ServerName, out thisSourceConfigured))
+        foreach (ConfiguredPath configuredPath in _FileAudit.OnPremisePaths)
         {
-          thisSourceConfigured = new List<ConfiguredPath>();
-          configuredPaths[configuredPath.ServerName] = thisSourceConfigured;
+          List<ConfiguredPath> thisSourceConfigured;
+          if (!configuredPaths.TryGetValue(configuredPath.ServerName, out thisSourceConfigured))
+          {
+            thisSourceConfigured = new List<ConfiguredPath>();
+            configuredPaths[configuredPath.ServerName] = thisSourceConfigured;
+          }
+          thisSourceConfigured.Add(configuredPath);
         }
-        thisSourceConfigured.Add(configuredPath);
+      }
+      catch (Exception ex)
+      {
+        // Reached if listing or grouping the configured paths fails. The paths grouped until then
+        // are shown, and the server and cloud sections still run.
+        TraceLog.TraceError("{0}: {1}{2}{3}", ex.GetType().Name, ex.Message, Environment.NewLine, ex);
       }
 
       Trace.WriteLine(Environment.NewLine + Environment.NewLine + "------------------------------------------------------------------");
