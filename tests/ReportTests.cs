@@ -102,22 +102,25 @@ namespace FileAuditCmd.Tests
     }
 
     /// <summary>
-    /// Stands for a channel that faults at its first KeepAlive: from then on every call throws.
+    /// Stands for a channel that faults at its first call of the given method: from then on every
+    /// call throws.
     /// </summary>
     class FaultingChannel : RealProxy
     {
       readonly IFileAudit _Target;
+      readonly string _FaultsAt;
       bool _Faulted;
 
-      public FaultingChannel(IFileAudit target) : base(typeof(IFileAudit))
+      public FaultingChannel(IFileAudit target, string faultsAt) : base(typeof(IFileAudit))
       {
         _Target = target;
+        _FaultsAt = faultsAt;
       }
 
       public override IMessage Invoke(IMessage message)
       {
         IMethodCallMessage call = (IMethodCallMessage)message;
-        _Faulted |= call.MethodName == "KeepAlive";
+        _Faulted |= call.MethodName == _FaultsAt;
         if (_Faulted)
           return new ReturnMessage(new CommunicationObjectFaultedException("The channel is faulted."), call);
         object[] args = call.Args;
@@ -136,13 +139,23 @@ namespace FileAuditCmd.Tests
     [Fact]
     public void FaultedChannelIsReplacedAndTheReportGoesOn()
     {
-      string output = Report(Configuration, fileAudit => (IFileAudit)new FaultingChannel(fileAudit).GetTransparentProxy());
+      string output = Report(Configuration, fileAudit => (IFileAudit)new FaultingChannel(fileAudit, "KeepAlive").GetTransparentProxy());
 
       Assert.Contains("Reconnection needed : The channel is faulted.", output);
       Assert.Contains(Lines(@"Admin Path: \\s1\D$\B", "Audit is False", "Events count since 7 days: 1"), output);
       Assert.Contains(Lines("Drive D$ 4 accesses", "Event count since 7 days: 4"), output);
       Assert.Contains(Lines("Provider: Box", "Subscribed = True", "Event count since 7 days: 2"), output);
       Assert.DoesNotContain("when analyzing", output);
+    }
+
+    [Fact]
+    public void FailedPathListingLetsTheServerAndCloudSectionsRun()
+    {
+      string output = Report(Configuration, fileAudit => (IFileAudit)new FaultingChannel(fileAudit, "get_OnPremisePaths").GetTransparentProxy());
+
+      Assert.Contains("CommunicationObjectFaultedException: The channel is faulted.", output);
+      Assert.Contains("Configured Servers ***", output);
+      Assert.Contains("Cloud Providers ***", output);
     }
 
     [Fact]
