@@ -819,8 +819,8 @@ namespace FileAuditCmd
     }
 
     /// <summary>
-    /// Starts the AD services with the configured domain, account and latency. It then blocks until
-    /// OnEndADQuery clears _isADRunning, and stops the services afterwards.
+    /// Starts the AD services with the configured domain, account and latency. If they started, it
+    /// then blocks until OnEndADQuery clears _isADRunning. It stops the services afterwards.
     /// </summary>
     void LogActiveDirectoryServices()
     {
@@ -833,13 +833,14 @@ namespace FileAuditCmd
       adServices.OnEndQuery += OnEndADQuery;
 
       TraceLog.TraceInformation("Starting AD Services Diagnostics{0}", Environment.NewLine);
-      // Start's result is logged, but the wait below runs either way.
+      // The flag is set before Start, so an end event raised at once still clears it. Start's
+      // result is logged, and the wait below runs only when Start succeeded.
+      _isADRunning = true;
       bool success = adServices.Start();
       TraceLog.TraceInformation(string.Format("AD Services Thread {0}.", success ? "started" : "failed to start."));
-      _isADRunning = true;
       // Sleep(0) yields the rest of the time slice on each pass while waiting for the end-of-query
       // event.
-      while (_isADRunning)
+      while (success && _isADRunning)
       {
         System.Threading.Thread.Sleep(0);
       }
