@@ -257,8 +257,8 @@ namespace FileAuditCmd
         // Item1 holds the connection identifier, Item2 the installation ID and Item3 the connected
         // flag (a nullable bool). A null result still lets the provider loop run, under a "No
         // Cloud account existing." heading.
-        Tuple<string, string, bool?> tempString = _FileAudit.GetCloudAccount();
-        string result = tempString != null ? string.Format("{3}Connection identifier: {0}{3}Is Connected: {1}{3}Installation ID: {2}{3}{3}", tempString.Item1, tempString.Item3, tempString.Item2, Environment.NewLine) : string.Format("{0}No Cloud account existing.", Environment.NewLine);
+        Tuple<string, string, bool?> cloudAccount = _FileAudit.GetCloudAccount();
+        string result = cloudAccount != null ? string.Format("{3}Connection identifier: {0}{3}Is Connected: {1}{3}Installation ID: {2}{3}{3}", cloudAccount.Item1, cloudAccount.Item3, cloudAccount.Item2, Environment.NewLine) : string.Format("{0}No Cloud account existing.", Environment.NewLine);
 
 
         foreach (CloudProvider provider in _FileAudit.CloudProviders)
@@ -267,7 +267,7 @@ namespace FileAuditCmd
           {
             // Only an explicit true counts as subscribed. Both a false and a null flag print
             // "Undetermined (disconnected)".
-            bool subscribed = tempString != null && tempString.Item3 == true;
+            bool subscribed = cloudAccount != null && cloudAccount.Item3 == true;
             result += string.Format("Provider: {1}{0}Subscribed = {2}{0}", 
               Environment.NewLine,
               provider.NetBIOSName,
