@@ -42,13 +42,13 @@ namespace FileAuditCmd
         {
             // Error is red, Warning yellow, and other levels keep the current color; the saved
             // color is restored after the line.
-            ConsoleColor temp = Console.ForegroundColor;
+            ConsoleColor previousColor = Console.ForegroundColor;
             if (serviceEvent.Level == ServiceEventLevel.Error)
                 Console.ForegroundColor = ConsoleColor.Red;
             else if (serviceEvent.Level == ServiceEventLevel.Warning)
                 Console.ForegroundColor = ConsoleColor.Yellow;
             Console.WriteLine("{0} {1} {2} {3}", serviceEvent.EventTime, serviceEvent.Level, serviceEvent.Id, serviceEvent.Message);
-            Console.ForegroundColor = temp;
+            Console.ForegroundColor = previousColor;
         }
 
         /// <summary>

@@ -38,13 +38,13 @@ namespace ObtaTia.Base
   {
     public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id, string message)
     {
-      ConsoleColor temp = Console.ForegroundColor;
+      ConsoleColor previousColor = Console.ForegroundColor;
       if (eventType == TraceEventType.Error)
         Console.ForegroundColor = ConsoleColor.Red;
       else if (eventType == TraceEventType.Warning)
         Console.ForegroundColor = ConsoleColor.Yellow;
       WriteLine(message);
-      Console.ForegroundColor = temp;
+      Console.ForegroundColor = previousColor;
     }
   }
 }
