@@ -61,8 +61,8 @@ namespace FileAuditCmd
                 // samples, while a lone "/TEST" has length 1 and falls through to diagnostics.
                 if (args.Length > 1 && args[1] == "/SERVICEEVENTS")
                 {
-                    DisplayServiceEvents d = new DisplayServiceEvents();
-                    d.Run(_FileAudit, _FileAuditCallBack);
+                    DisplayServiceEvents displayServiceEvents = new DisplayServiceEvents();
+                    displayServiceEvents.Run(_FileAudit, _FileAuditCallBack);
                 }
                 else if (args.Length > 1 && args[1] == "/TEST")
                 {
@@ -111,10 +111,10 @@ namespace FileAuditCmd
 
                     // Starting a process with a folder path opens that folder in the shell,
                     // showing the user where the files are.
-                    using (Process temp = new Process())
+                    using (Process folderWindow = new Process())
                     {
-                        temp.StartInfo.FileName = Global.CommonApplicationDataFolder;
-                        temp.Start();
+                        folderWindow.StartInfo.FileName = Global.CommonApplicationDataFolder;
+                        folderWindow.Start();
                     }
                     Console.Title = "FileAudit diagnostics (Done)";
                     Console.WriteLine("{0}If you're in the process of creating a support incident on http://www.obtatia.com/support/, please upload the ServiceLog.txt and Diagnostics.txt files using the dedicated fields. If you're answering an IS Decisions support request, please attach these files to your reply.{0}Press any key to continue", Environment.NewLine);
